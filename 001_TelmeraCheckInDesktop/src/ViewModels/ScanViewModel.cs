@@ -111,6 +111,13 @@ public sealed partial class ScanViewModel : ObservableObject
     [ObservableProperty] private bool _isReaderConnected;
     [ObservableProperty] private string _readerStatusText = "Looking for a reader…";
 
+    partial void OnIsReaderConnectedChanged(bool value)
+    {
+        // The idle subtitle follows the reader.
+        if (IsIdle)
+            ShowIdle();
+    }
+
     [ObservableProperty]
     private bool _soundsEnabled;
 
@@ -140,6 +147,7 @@ public sealed partial class ScanViewModel : ObservableObject
         }
 
         _active = true;
+        ShowIdle();
         OnPropertyChanged(nameof(LocationName));
         OnPropertyChanged(nameof(DeviceName));
         OnPropertyChanged(nameof(EnvironmentName));
@@ -287,7 +295,7 @@ public sealed partial class ScanViewModel : ObservableObject
         _resetTimer.Stop();
         ShowScanning(card);
         _session.Sounds.Play(DeskSound.Scan);
-        SignalReader(ReaderLight.Busy, ReaderBeep.Single);
+        SignalReader(ReaderLight.Flash, ReaderBeep.Short);
 
         Core.CheckIn.ScanResult result;
         try
@@ -361,7 +369,7 @@ public sealed partial class ScanViewModel : ObservableObject
                 Subtitle = result.Message;
                 CheckedInAtText = checkedInLocal is { } ci ? $"Checked in at {ci:HH:mm}" : string.Empty;
                 _session.Sounds.Play(DeskSound.Success);
-                SignalReader(ReaderLight.Approved, ReaderBeep.Triple);
+                SignalReader(ReaderLight.LongGreen, ReaderBeep.TripleShort);
                 break;
 
             case ScanOutcome.AlreadyCheckedIn:
@@ -371,34 +379,34 @@ public sealed partial class ScanViewModel : ObservableObject
                 Subtitle = checkedInLocal is { } ai ? $"Checked in at {ai:HH:mm}; nothing changed." : result.Message;
                 CheckedInAtText = checkedInLocal is { } aiAt ? $"Checked in at {aiAt:HH:mm}" : string.Empty;
                 _session.Sounds.Play(DeskSound.AlreadyIn);
-                SignalReader(ReaderLight.Approved, ReaderBeep.Single);
+                SignalReader(ReaderLight.LongGreen, ReaderBeep.Short);
                 break;
 
-            case ScanOutcome.NotRecognised:
+            case ScanOutcome.CardNotRecognised:
                 PanelBrush = NotRecognisedBrush;
                 Badge = "UNKNOWN CARD";
                 Title = "Card not recognised";
                 Subtitle = "No customer of this location has this card. Add the number below to their record in Telmera.";
                 _session.Sounds.Play(DeskSound.Failure);
-                SignalReader(ReaderLight.Denied, ReaderBeep.Double);
+                SignalReader(ReaderLight.LongRed, ReaderBeep.DoubleShort);
                 break;
 
-            case ScanOutcome.CheckInRejected:
+            case ScanOutcome.Rejected:
                 PanelBrush = RejectedBrush;
                 Badge = "NOT CHECKED IN";
                 Title = "Check-in refused";
                 Subtitle = result.Message;
                 _session.Sounds.Play(DeskSound.Failure);
-                SignalReader(ReaderLight.Denied, ReaderBeep.Double);
+                SignalReader(ReaderLight.LongRed, ReaderBeep.DoubleShort);
                 break;
 
-            case ScanOutcome.Misconfigured:
+            case ScanOutcome.ConfigurationError:
                 PanelBrush = ErrorBrush;
                 Badge = "SETUP";
                 Title = "The desk is not configured correctly";
                 Subtitle = result.Message;
                 _session.Sounds.Play(DeskSound.Error);
-                SignalReader(ReaderLight.Error, ReaderBeep.Error);
+                SignalReader(ReaderLight.Alternation, ReaderBeep.Long);
                 break;
 
             default:
@@ -407,7 +415,7 @@ public sealed partial class ScanViewModel : ObservableObject
                 Title = "Could not check in";
                 Subtitle = result.Message;
                 _session.Sounds.Play(DeskSound.Error);
-                SignalReader(ReaderLight.Error, ReaderBeep.Error);
+                SignalReader(ReaderLight.Alternation, ReaderBeep.Long);
                 break;
         }
 

@@ -342,17 +342,17 @@ public sealed partial class SetupViewModel : ObservableObject
 
                 StatusDetail = auth.Status switch
                 {
-                    DeviceAuthStatus.Unknown => "Registered. Telmera is waiting for the association.",
-                    DeviceAuthStatus.Inactive => "The device is registered but disabled. Enable it in Telmera (Registered devices → Active).",
-                    DeviceAuthStatus.InvalidDeviceId => "Telmera no longer knows this device; registering again…",
-                    DeviceAuthStatus.NoUser => "The device is associated but has no user. Unassociate and associate it again.",
-                    DeviceAuthStatus.InvalidApiKey => "Telmera refused this desk's key. Unassociate the device in Telmera (Settings → Registered devices), then associate it again.",
+                    DeviceAuthStatus.NotAssociated => "Registered. Telmera is waiting for the association.",
+                    DeviceAuthStatus.NotActive => "The device is registered but disabled. Enable it in Telmera (Registered devices → Active).",
+                    DeviceAuthStatus.NotFound => "Telmera no longer knows this device; registering again…",
+                    DeviceAuthStatus.NotAuthorised => "The device is associated but has no user. Unassociate and associate it again.",
+                    DeviceAuthStatus.Denied => "Telmera refused this desk's key. Unassociate the device in Telmera (Settings → Registered devices), then associate it again.",
                     _ => $"Cannot reach Telmera ({auth.Message}). Retrying…"
                 };
 
                 // Telmera no longer knows the device: register it again so the next
                 // association succeeds instead of polling forever.
-                if (auth.Status == DeviceAuthStatus.InvalidDeviceId)
+                if (auth.Status == DeviceAuthStatus.NotFound)
                 {
                     // The result is ignored; the next pass reports the status again.
                     _ = await _session.Api.RegisterDeviceAsync(registration, token);
