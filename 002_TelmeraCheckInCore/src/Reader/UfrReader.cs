@@ -90,7 +90,7 @@ public sealed class UfrReader : IUfrReader
             catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
             {
                 IsConnected = false;
-                LibraryError?.Invoke($"The uFR reader library ({LibraryFileName}) could not be loaded: {ex.Message}");
+                LibraryError?.Invoke($"The uFR reader library ({LibraryFileName}) could not be loaded ({ex.GetType().Name}).");
                 wait = LibraryRetryInterval;
             }
 
