@@ -123,5 +123,34 @@ public class CheckInCoordinatorTests
         var unreachable = await Coordinator(fake, PairedDesk()).ProcessAsync(Card);
         Assert.Equal(ScanOutcome.Error, unreachable.Outcome);
         Assert.Equal("Telmera could not be reached: Connection refused", unreachable.Message);
+
+        fake.On(CheckInUrl, _ => throw new TaskCanceledException("The request timed out.", new TimeoutException()));
+        var timedOut = await Coordinator(fake, PairedDesk()).ProcessAsync(Card);
+        Assert.Equal(ScanOutcome.Error, timedOut.Outcome);
+        Assert.Equal("Telmera could not be reached: The request timed out.", timedOut.Message);
+    }
+
+    [Fact]
+    public async Task A_check_in_stands_when_the_customer_lookups_time_out()
+    {
+        var fake = RecognisedCard().On("api/spaces/", _ => throw new TaskCanceledException("The request timed out.", new TimeoutException()));
+
+        var result = await Coordinator(fake, PairedDesk()).ProcessAsync(Card);
+
+        Assert.Equal(ScanOutcome.CheckedIn, result.Outcome);
+        Assert.Equal("Ana Lee checked in.", result.Message);
+        Assert.Null(result.Avatar);
+    }
+
+    [Fact]
+    public async Task The_development_tunnel_checks_in_on_the_API_origin()
+    {
+        var settings = PairedDesk();
+        settings.ApplyEnvironment(TelmeraEnvironment.LocalDev);
+        var fake = RecognisedCard().On("https://devtunnel.coworking.example/central/api/public/checkin", """{"WasSuccessful":true,"Value":{"FullName":"Ana Lee","CoworkerId":42}}""");
+
+        var result = await Coordinator(fake, settings).ProcessAsync(Card);
+
+        Assert.Equal(ScanOutcome.CheckedIn, result.Outcome);
     }
 }

@@ -28,6 +28,11 @@ public class TelmeraApiClientTests
         var unreachable = await client.AuthenticateDeviceAsync("NXCK-AAAA-BBBB-CCCC", "key");
         Assert.Equal(DeviceAuthStatus.Error, unreachable.Status);
         Assert.Equal("Connection refused", unreachable.Message);
+
+        fake.On("registereddevices/auth", _ => throw new TaskCanceledException("The request timed out.", new TimeoutException()));
+        var timedOut = await client.AuthenticateDeviceAsync("NXCK-AAAA-BBBB-CCCC", "key");
+        Assert.Equal(DeviceAuthStatus.Error, timedOut.Status);
+        Assert.Equal("The request timed out.", timedOut.Message);
     }
 
     [Theory]

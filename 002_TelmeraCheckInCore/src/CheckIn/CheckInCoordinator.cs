@@ -56,13 +56,13 @@ public sealed class CheckInCoordinator
         var presented = card.PresentedValue(settings.CardNumberFormats);
 
         CheckInResponse response;
-        // Cancellation is rethrown first. Exceptions outside the filtered list also propagate to
-        // the caller.
+        // The caller's cancellation is rethrown first; an HttpClient timeout is a failure like the
+        // others. Exceptions outside the filtered list also propagate to the caller.
         try
         {
             response = await _api.CheckInByCardAsync(settings.BusinessWebAddress, presented, ct).ConfigureAwait(false);
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex) when (
             ex is HttpRequestException or TaskCanceledException or IOException)
         {
@@ -88,9 +88,9 @@ public sealed class CheckInCoordinator
 
         // Customer name, avatar and latest check-in are best-effort — a transient failure in
         // any of these must not block the check-in itself, which has already succeeded.
-        var customerTask = SafeAsync(() => _api.GetCoworkerAsync(value.CoworkerId, ct));
-        var avatarTask = SafeAsync(() => _api.GetCoworkerAvatarAsync(value.CoworkerId, 256, ct));
-        var latestTask = SafeAsync(() => _api.GetLatestCheckinAsync(value.CoworkerId, ct));
+        var customerTask = SafeAsync(() => _api.GetCoworkerAsync(value.CoworkerId, ct), ct);
+        var avatarTask = SafeAsync(() => _api.GetCoworkerAvatarAsync(value.CoworkerId, 256, ct), ct);
+        var latestTask = SafeAsync(() => _api.GetLatestCheckinAsync(value.CoworkerId, ct), ct);
         await Task.WhenAll(customerTask, avatarTask, latestTask).ConfigureAwait(false);
 
         // Without coworker details, the name from the check-in answer is used and the customer is
@@ -236,15 +236,16 @@ public sealed class CheckInCoordinator
     }
 
     /// <summary>
-    /// Any failure, including cancellation, ends as a null result, and cancellation is rethrown.
+    /// Any failure, including an HttpClient timeout, ends as a null result; the caller's
+    /// cancellation is rethrown.
     /// </summary>
-    private static async Task<T?> SafeAsync<T>(Func<Task<T?>> work)
+    private static async Task<T?> SafeAsync<T>(Func<Task<T?>> work, CancellationToken ct)
     {
         try
         {
             return await work().ConfigureAwait(false);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }

@@ -178,9 +178,10 @@ public sealed class TelmeraApiClient
 
             return new DeviceAuthResult(ClassifyAuthFailure(message, response.StatusCode), null, message);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Cancellation propagates to the caller instead of becoming an Error result.
+            // The caller's cancellation propagates instead of becoming an Error result; an
+            // HttpClient timeout is a TaskCanceledException too and becomes one below.
             throw;
         }
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or JsonException or IOException)

@@ -77,7 +77,7 @@ public sealed record TelmeraEnvironment(
 
     /// <summary>
     /// The customer-facing site of a location, built from its web address and
-    /// <see cref="PublicDomain"/>.
+    /// <see cref="PublicDomain"/> (on <see cref="LocalDev"/>, under the API's origin).
     /// A full URL passed in is accepted unchanged (minus any trailing slash).
     /// </summary>
     public string PublicSiteUrl(string webAddress)
@@ -89,6 +89,12 @@ public sealed record TelmeraEnvironment(
             || value.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
         {
             return value;
+        }
+
+        // The development tunnel serves every location from the API's own origin, by its path.
+        if (Key == LocalDev.Key)
+        {
+            return CombineUrl(ApiBaseUrl, value);
         }
 
         return "https://" + value + "." + PublicDomain;
