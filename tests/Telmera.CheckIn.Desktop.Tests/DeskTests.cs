@@ -30,7 +30,7 @@ internal sealed class Desk : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("telmera-desk-").FullName;
 
-    public Desk(FakeTelmera fake, Action<AppSettings>? configure = null)
+    public Desk(HttpMessageHandler fake, Action<AppSettings>? configure = null)
     {
         Store = new SettingsStore(Path.Combine(_folder, "settings.json"));
         var settings = Store.Load();
@@ -142,6 +142,19 @@ public class DeskTests
     }
 
     [AvaloniaFact]
+    public async Task Setup_says_so_when_Telmera_does_not_answer_the_registration()
+    {
+        using var desk = new Desk(new FakeTelmera().On("http://telmera.test/api/sys/registereddevices/register",
+            _ => throw new TaskCanceledException("The request timed out.", new TimeoutException())));
+
+        var setup = await ContinueToTheStandIn(desk);
+        await Desk.Until(() => setup.HasError);
+
+        Assert.Equal("Cannot reach http://telmera.test: The request timed out.", setup.ErrorText);
+        Assert.False(setup.IsWaitingForAssociation);
+    }
+
+    [AvaloniaFact]
     public async Task Setup_with_several_locations_asks_which_one()
     {
         using var desk = new Desk(AssociatingServer(Locations));
@@ -183,6 +196,44 @@ public class DeskTests
         Assert.Equal("http://admin.telmera.test/ui/spaces/coworkers/101", scan.AdminUrl);
 
         scan.DismissCommand.Execute(null);
+        card.Write("0A0B0C0D");
+        await Desk.Until(() => scan.IsResult);
+        Assert.Equal("UNKNOWN CARD", scan.Badge);
+    }
+
+    /// <summary>Holds every request until released, then hands it on.</summary>
+    private sealed class HeldTransport(HttpMessageHandler inner, Task release) : DelegatingHandler(inner)
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            await release;
+            return await base.SendAsync(request, ct);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Settings_opened_during_a_lookup_cancel_back_to_a_scan_screen_that_takes_the_next_card()
+    {
+        using var card = new ReaderCardFile();
+        var release = new TaskCompletionSource();
+        var fake = new FakeTelmera().On("central.telmera.test/api/public/checkin",
+            """{"WasSuccessful":false,"Message":"Invalid card number","Errors":[{"Message":"INVALID_CARD_NUMBER"}]}""", System.Net.HttpStatusCode.BadRequest);
+        using var desk = new Desk(new HeldTransport(fake, release.Task), Desk.Configured);
+        var scan = Assert.IsType<ScanViewModel>(desk.Main.CurrentPage);
+        await Desk.Until(() => scan.IsReaderConnected);
+        card.Write("04A1B2C3");
+        await Desk.Until(() => scan.IsScanning);
+
+        scan.OpenSettingsCommand.Execute(null);
+        var setup = Assert.IsType<SetupViewModel>(desk.Main.CurrentPage);
+        Assert.True(setup.CanCancel);
+        release.SetResult();
+        await Desk.Until(() => fake.SentTo("registereddevices/log").Any());
+        Dispatcher.UIThread.RunJobs();
+        setup.CancelCommand.Execute(null);
+
+        Assert.Same(scan, desk.Main.CurrentPage);
+        Assert.True(scan.IsIdle);
         card.Write("0A0B0C0D");
         await Desk.Until(() => scan.IsResult);
         Assert.Equal("UNKNOWN CARD", scan.Badge);

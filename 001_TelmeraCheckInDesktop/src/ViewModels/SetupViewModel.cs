@@ -363,7 +363,7 @@ public sealed partial class SetupViewModel : ObservableObject
                 await Task.Delay(AuthPollInterval, token);
             }
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
             // Navigating away or a retry stopped the poll.
         }
