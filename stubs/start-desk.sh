@@ -12,9 +12,9 @@ export UFR_STUB_CARD="${UFR_STUB_CARD:-${TMPDIR:-/tmp}/ufr-card.txt}"
 touch "$UFR_STUB_CARD"
 
 dotnet build stubs/TelmeraServer -v q -nologo
-dotnet build 001_TelmeraCheckInDesktop -v q -nologo
+dotnet build Telmera.CheckIn.Desktop -v q -nologo
 dotnet stubs/TelmeraServer/bin/Debug/net10.0/TelmeraServer.dll --urls http://localhost:5080 &
 server=$!
 trap 'kill $server' EXIT
 
-dotnet 001_TelmeraCheckInDesktop/bin/Debug/net10.0/Telmera.CheckIn.dll "$@"
+dotnet Telmera.CheckIn.Desktop/bin/Debug/net10.0/Telmera.CheckIn.dll "$@"
