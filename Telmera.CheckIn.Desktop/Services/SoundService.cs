@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using Avalonia.Media;
-using Avalonia.Threading;
 
 namespace Telmera.CheckIn.Desktop.Services;
 

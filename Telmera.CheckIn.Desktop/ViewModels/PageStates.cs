@@ -1,6 +1,3 @@
-using System.Runtime.CompilerServices;
-using CommunityToolkit.Mvvm.ComponentModel;
-
 namespace Telmera.CheckIn.Desktop.ViewModels;
 
 /// <summary>
