@@ -16,7 +16,7 @@ namespace Telmera.CheckIn.Desktop.ViewModels;
 
 /// <summary>
 /// The desk's home screen: a big status panel (idle / scanning / checked in / already in / unknown
-/// card / error) plus the live uFR reader. A card goes through the shared <see cref="Core.CheckIn.CheckInCoordinator"/>,
+/// card / error) plus the live uFR reader. A card goes through the shared <see cref="CheckInCoordinator"/>,
 /// which reports back here on the UI thread; after a few seconds the panel winds back to idle.
 /// </summary>
 public sealed partial class ScanViewModel : ObservableObject
@@ -297,7 +297,7 @@ public sealed partial class ScanViewModel : ObservableObject
         _session.Sounds.Play(DeskSound.Scan);
         SignalReader(ReaderLight.Flash, ReaderBeep.Short);
 
-        Core.CheckIn.ScanResult result;
+        ScanResult result;
         try
         {
             // ConfigureAwait(true) brings the continuation back to the UI thread. ShowResult sets
@@ -308,7 +308,7 @@ public sealed partial class ScanViewModel : ObservableObject
         {
             // Any exception becomes an Error outcome, which the default branch shows, so the panel
             // is never left stuck on Scanning.
-            result = new Core.CheckIn.ScanResult(ScanOutcome.Error, card, ex.Message, null, null, null, null);
+            result = new ScanResult(ScanOutcome.Error, card, ex.Message);
         }
 
         // A newer card may have been handled (or the screen left) while this lookup ran.
@@ -334,7 +334,7 @@ public sealed partial class ScanViewModel : ObservableObject
         CardTypeText = card.CardType is not null ? card.CardTypeName : string.Empty;
     }
 
-    private void ShowResult(Core.CheckIn.ScanResult result)
+    private void ShowResult(ScanResult result)
     {
         State = DeskState.Result;
         CardUidText = result.Card.DisplayHex;
@@ -476,7 +476,7 @@ public sealed partial class ScanViewModel : ObservableObject
         {
             var s = _session.Settings;
             await _session.Api.RegisterDeviceAsync(new DeviceRegistration(
-                s.DeviceId, s.DeviceName, "NexCheckIn", s.DeviceKey)).ConfigureAwait(true);
+                s.DeviceId, s.DeviceName, TelmeraApiClient.DeviceType, s.DeviceKey)).ConfigureAwait(true);
         }
         catch
         {
@@ -523,7 +523,7 @@ public sealed partial class ScanViewModel : ObservableObject
 
         try
         {
-            using var ms = new System.IO.MemoryStream(bytes);
+            using var ms = new MemoryStream(bytes);
             return new Bitmap(ms);
         }
         catch

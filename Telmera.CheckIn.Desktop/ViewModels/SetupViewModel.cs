@@ -64,7 +64,7 @@ public sealed partial class SetupViewModel : ObservableObject
         // The offered presets, followed by a Custom entry for addresses typed by hand.
         EnvironmentOptions = EnvironmentPolicy.OfferedPresets(AppRuntime.AllEnvironments)
             .Select(p => new EnvironmentOption(p.Key, p.Name, p))
-            .Append(new EnvironmentOption("custom", "Custom", null))
+            .Append(new EnvironmentOption(TelmeraEnvironment.CustomKey, "Custom", null))
             .ToList();
 
         var current = settings.Environment;
@@ -92,9 +92,9 @@ public sealed partial class SetupViewModel : ObservableObject
     /// </summary>
     private void ApplyProvisioningVariables(bool canCancel)
     {
-        var banner = Environment.GetEnvironmentVariable("TELMERA_CHECKIN_ENVIRONMENT");
-        if (!string.IsNullOrWhiteSpace(banner)
-            && EnvironmentOptions.FirstOrDefault(o => string.Equals(o.Key, banner.Trim(), StringComparison.OrdinalIgnoreCase)) is { } chosen)
+        var environmentKey = Environment.GetEnvironmentVariable("TELMERA_CHECKIN_ENVIRONMENT");
+        if (!string.IsNullOrWhiteSpace(environmentKey)
+            && EnvironmentOptions.FirstOrDefault(o => string.Equals(o.Key, environmentKey.Trim(), StringComparison.OrdinalIgnoreCase)) is { } chosen)
         {
             // Selecting here prefills the preset's addresses again, so the variable's preset
             // replaces the saved ones.
@@ -130,7 +130,7 @@ public sealed partial class SetupViewModel : ObservableObject
         }
     }
 
-    public System.Collections.Generic.IReadOnlyList<EnvironmentOption> EnvironmentOptions { get; }
+    public IReadOnlyList<EnvironmentOption> EnvironmentOptions { get; }
 
     /// <summary>Whether the page offers Cancel.</summary>
     public bool CanCancel { get; }
@@ -311,7 +311,7 @@ public sealed partial class SetupViewModel : ObservableObject
 
         try
         {
-            var registration = new DeviceRegistration(settings.DeviceId, settings.DeviceName, "NexCheckIn");
+            var registration = new DeviceRegistration(settings.DeviceId, settings.DeviceName, TelmeraApiClient.DeviceType);
             var register = await _session.Api.RegisterDeviceAsync(registration, token);
             // A refusal whose message is "Device inactive" still goes on to polling, where the
             // Inactive status shows its own hint.
