@@ -66,13 +66,12 @@ public sealed class CheckInCoordinator
         catch (Exception ex) when (
             ex is HttpRequestException or TaskCanceledException or IOException)
         {
-            var failure = new ScanResult(
-                ScanOutcome.Error, card,
-                $"Telmera could not be reached: {ex.Message}");
             // TryLogAsync swallows its own failures, so the failure result is still returned if
             // logging fails.
             await TryLogAsync(settings, $"Card {card.Hex}: check-in request failed ({ex.Message})", ct).ConfigureAwait(false);
-            return failure;
+            return new ScanResult(
+                ScanOutcome.Error, card,
+                $"Telmera could not be reached: {ex.Message}");
         }
 
         // A success flag without a Value is treated as a failure too.

@@ -139,7 +139,7 @@ public sealed class UfrReader : IUfrReader
         {
             var uid = new byte[10];
             status = GetCardIdEx(out var sak, uid, out var size);
-            if (status == UfrStatus.Ok && size is > 0 and <= 10)
+            if (status == UfrStatus.Ok && size > 0 && size <= uid.Length)
             {
                 var card = new CardUid(uid[..size], sak, GetDlogicCardType(out var type) == UfrStatus.Ok ? type : null);
                 // A card left on the reader is presented once, not on every poll.

@@ -320,11 +320,7 @@ public sealed class TelmeraApiClient
 
         // The 401 response is released before the second request is sent.
         response.Dispose();
-        if (!await ReauthenticateAsync(ct).ConfigureAwait(false))
-        {
-            return await SendOnceAsync(createRequest, ct).ConfigureAwait(false);
-        }
-
+        await ReauthenticateAsync(ct).ConfigureAwait(false);
         return await SendOnceAsync(createRequest, ct).ConfigureAwait(false);
     }
 

@@ -70,7 +70,7 @@ public sealed record TelmeraEnvironment(
         new(CustomKey, "Custom", apiBaseUrl, publicDomain, adminBaseUrl);
 
     /// <summary>
-    /// Absolute URL of an API path such as <c>Api/maintenance/biometricdevices/Login</c>.
+    /// Absolute URL of an API path such as <c>api/sys/registereddevices/register</c>.
     /// </summary>
     public Uri ApiUri(string relativePath) =>
         new(CombineUrl(ApiBaseUrl, relativePath));
