@@ -159,7 +159,7 @@ public sealed partial class SetupViewModel : ObservableObject
         "3. Paste the Device ID below and run the action.\n" +
         "The desk connects by itself a few seconds later.";
 
-    /// <summary>Business locations this desk's device user can serve (step 2).</summary>
+    /// <summary>Business locations this desk's device user can serve (step 3).</summary>
     public ObservableCollection<BusinessSummary> Locations { get; } = new();
 
     [ObservableProperty] private BusinessSummary? _selectedLocation;
@@ -376,7 +376,7 @@ public sealed partial class SetupViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Step 2: the location picker for multi-location accounts. A single visible
+    /// The location picker (step 3) for multi-location accounts. A single visible
     /// location is chosen automatically.
     /// </summary>
     private async Task LoadLocationsAsync(CancellationToken token)
